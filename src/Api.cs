@@ -20,7 +20,8 @@ public sealed class ApiException : Exception
 /// <summary>서버 API. 성공 응답은 JSON 본문을 그대로 돌려준다.</summary>
 public sealed class ObravikApi
 {
-    public const string Base = "https://obravik.example/api/v1";
+    /// <summary>서버 주소. 환경 변수 OBRAVIK_API 가 있으면 그 주소를 써요.</summary>
+    public static string Base => Environment.GetEnvironmentVariable("OBRAVIK_API") ?? "https://obravik.example/api/v1";
     /// <summary>
     /// One client per instance with a 20-second timeout; a timeout surfaces as the network
     /// ApiException below.
