@@ -120,8 +120,9 @@ public partial class LoginWindow : Window
             // 저장된 토큰으로 들어오다 실패하면 마지막 접속 정보로라도 연다
             if (!fresh && App.Settings.ProfileJson != null)
             {
+                using var doc = System.Text.Json.JsonDocument.Parse(App.Settings.ProfileJson!);
                 new MainWindow(
-                    ProfileInfo.From(System.Text.Json.JsonDocument.Parse(App.Settings.ProfileJson!).RootElement),
+                    ProfileInfo.From(doc.RootElement),
                     "서버에 연결하지 못해 마지막 정보로 열었어요.").Show();
                 Close();
                 return;
@@ -139,8 +140,8 @@ public partial class LoginWindow : Window
         PwBox.IsEnabled = !on;
         LoginButton.Content = on ? text : "로그인";
         // Starting work hides any earlier message so old errors do not linger during a new
-        // attempt.
-        if (on) MsgBox.Visibility = Visibility.Collapsed;
+        // attempt; while the engine files are missing the box stays, so their warning does too.
+        if (on && Engine.EngineFilesPresent) MsgBox.Visibility = Visibility.Collapsed;
     }
 
     private void Show(string title, string detail)

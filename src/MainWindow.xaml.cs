@@ -507,9 +507,18 @@ namespace Obravik
                     }
                 }
                 // 트레이 아이콘이 핸들을 잡고 있을 수 있어서 복사본을 만들어요
-                return (Icon)System.Drawing.Icon.FromHandle(bmp.GetHicon()).Clone();
+                var hicon = bmp.GetHicon();
+                try
+                {
+                    using (var icon = System.Drawing.Icon.FromHandle(hicon))
+                        return (Icon)icon.Clone();
+                }
+                finally { DestroyIcon(hicon); }     // 복사본은 제 핸들을 따로 가져요
             }
         }
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool DestroyIcon(System.IntPtr handle);
 
         private void RestoreFromTray()
         {

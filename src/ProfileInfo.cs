@@ -81,7 +81,7 @@ public sealed record ProfileInfo(
     {
         if (string.IsNullOrEmpty(json)) return "";
         // Any parse failure, including invalid JSON, yields an empty URL instead of throwing.
-        try { return From(JsonDocument.Parse(json).RootElement).SubscriptionUrl; }
+        try { using var doc = JsonDocument.Parse(json); return From(doc.RootElement).SubscriptionUrl; }
         catch { return ""; }
     }
 }
