@@ -22,7 +22,7 @@ public partial class LoginWindow : Window
         {
             // 엔진 파일이 없으면 연결 버튼은 아무 일도 하지 못한다 — 눈에 보이게 말해 둔다
             if (!Engine.EngineFilesPresent)
-                Show("엔진 파일이 없어요", "프로그램 폴더의 engine\\sing-box.exe 와 wintun.dll 이 필요해요. 프로그램을 다시 설치해 주세요.");
+                ShowMsg("엔진 파일이 없어요", "프로그램 폴더의 engine\\sing-box.exe 와 wintun.dll 이 필요해요. 프로그램을 다시 설치해 주세요.");
 
             var token = App.Settings.GetToken();
             if (token != null)
@@ -50,7 +50,7 @@ public partial class LoginWindow : Window
         var pw = PwBox.Password;
         if (id.Length == 0 || pw.Length == 0)
         {
-            Show("아이디와 비밀번호를 입력해 주세요", "");
+            ShowMsg("아이디와 비밀번호를 입력해 주세요", "");
             return;
         }
         Busy(true, "로그인하는 중");
@@ -66,12 +66,12 @@ public partial class LoginWindow : Window
         }
         catch (ApiException ex)
         {
-            Show("로그인하지 못했어요", ex.Message);
+            ShowMsg("로그인하지 못했어요", ex.Message);
             Busy(false, "");
         }
         catch (Exception ex)
         {
-            Show("로그인하지 못했어요", ex.Message);
+            ShowMsg("로그인하지 못했어요", ex.Message);
             Busy(false, "");
         }
     }
@@ -112,7 +112,7 @@ public partial class LoginWindow : Window
         catch (ApiException ex) when (ex.Status == 401)
         {
             App.Settings.ClearSession();
-            Show("다시 로그인해 주세요", "로그인 정보가 만료됐어요.");
+            ShowMsg("다시 로그인해 주세요", "로그인 정보가 만료됐어요.");
             Busy(false, "");
         }
         catch (Exception ex)
@@ -127,7 +127,7 @@ public partial class LoginWindow : Window
                 Close();
                 return;
             }
-            Show("접속 정보를 받지 못했어요", ex.Message);
+            ShowMsg("접속 정보를 받지 못했어요", ex.Message);
             Busy(false, "");
         }
     }
@@ -144,7 +144,7 @@ public partial class LoginWindow : Window
         if (on && Engine.EngineFilesPresent) MsgBox.Visibility = Visibility.Collapsed;
     }
 
-    private void Show(string title, string detail)
+    private void ShowMsg(string title, string detail)
     {
         MsgTitle.Text = title;
         MsgDetail.Text = detail;
