@@ -243,7 +243,7 @@ namespace Obravik
 
             string title, detail;
             // 410 means the subscription period ended; 404 means this device's seat is gone.
-            if (code != 404)
+            if (code == 410)
             {
                 title = "사용 기간이 끝나 연결을 풀었어요";
                 detail = "홈페이지에서 기간을 연장해 주세요.";
