@@ -120,7 +120,7 @@ public partial class LoginWindow : Window
             // 저장된 토큰으로 들어오다 실패하면 마지막 접속 정보로라도 연다
             if (!fresh && App.Settings.ProfileJson != null)
             {
-                using var doc = System.Text.Json.JsonDocument.Parse(App.Settings.ProfileJson!);
+                using var doc = System.Text.Json.JsonDocument.Parse(App.Settings.ProfileJson);
                 new MainWindow(
                     ProfileInfo.From(doc.RootElement),
                     "서버에 연결하지 못해 마지막 정보로 열었어요.").Show();
